@@ -39,17 +39,18 @@ public class SqliteRepository : IRepository, ICodeFirst
     /// </summary>
     private DbContext CreateContext()
     {
-        if (_options == null)
+        var options = _options;
+        if (options == null)
         {
             var modelBuilder = new ModelBuilder(SqliteConventionSetBuilder.Build());
             foreach (var entityType in _entityTypes)
                 modelBuilder.Entity(entityType);
-            _options = new DbContextOptionsBuilder()
+            _options = options = new DbContextOptionsBuilder()
                 .UseSqlite(_connectionString)
                 .UseModel(modelBuilder.FinalizeModel())
                 .Options;
         }
-        return new DbContext(_options);
+        return new DbContext(options);
     }
 
     public async Task InitDatabaseAsync()
