@@ -96,7 +96,7 @@ public class DefaultRecorder : IRecorder
         var records = objs.Select(obj => new Record(obj)).ToArray();
         await _repository.InsertManyAsync(records, cancellationToken);
 
-        var (recordsTmp, count) = await _repository.GetListAsync<Record>(r => true, 0, 50);
+        await _repository.GetListAsync<Record>(r => true, 0, 50);
         Task.Run(() =>
         {
             SavedRecords?.Invoke(this, records);
@@ -110,12 +110,10 @@ public class DefaultRecorder : IRecorder
 
         if (string.IsNullOrEmpty(contain))
         {
-            var (records, count) = await _repository.GetListAsync<Record>(record => record.CreationTime >= timeFrom && record.CreationTime < timeTo, pageIndex, pageSize, cancellationToken: cancellationToken);
-            return (records, count);
+            return await _repository.GetListAsync<Record>(record => record.CreationTime >= timeFrom && record.CreationTime < timeTo, pageIndex, pageSize, cancellationToken: cancellationToken);
         }
 
-        var (recordsTmp, countTmp) = await _repository.GetListAsync<Record>(record => record.CreationTime >= timeFrom && record.CreationTime < timeTo && ((isContain && record.Json.Contains(contain)) || (!isContain && !record.Json.Contains(contain))), pageIndex, pageSize, cancellationToken: cancellationToken);
-        return (recordsTmp, countTmp);
+        return await _repository.GetListAsync<Record>(record => record.CreationTime >= timeFrom && record.CreationTime < timeTo && ((isContain && record.Json.Contains(contain)) || (!isContain && !record.Json.Contains(contain))), pageIndex, pageSize, cancellationToken: cancellationToken);
     }
 
     /// <summary>
@@ -129,12 +127,10 @@ public class DefaultRecorder : IRecorder
 
         if (string.IsNullOrEmpty(filter))
         {
-            var (records, count) = await _repository.GetListAsync<Record>(record => record.CreationTime >= timeFrom && record.CreationTime < timeTo, pageIndex, pageSize, cancellationToken: cancellationToken);
-            return (records, count);
+            return await _repository.GetListAsync<Record>(record => record.CreationTime >= timeFrom && record.CreationTime < timeTo, pageIndex, pageSize, cancellationToken: cancellationToken);
         }
 
-        var (recordsTmp, countTmp) = await _repository.GetListAsync<Record>(record => record.CreationTime >= timeFrom && record.CreationTime < timeTo && ((isContain && record.Json.Contains(filter)) || (!isContain && !record.Json.Contains(filter))), pageIndex, pageSize, cancellationToken: cancellationToken);
-        return (recordsTmp, countTmp);
+        return await _repository.GetListAsync<Record>(record => record.CreationTime >= timeFrom && record.CreationTime < timeTo && ((isContain && record.Json.Contains(filter)) || (!isContain && !record.Json.Contains(filter))), pageIndex, pageSize, cancellationToken: cancellationToken);
     }
 
     /// <summary>
@@ -147,11 +143,9 @@ public class DefaultRecorder : IRecorder
 
         if (string.IsNullOrEmpty(filter))
         {
-            var (records, count) = await _repository.GetListAsync<Record>(record => record.CreationTime >= timeFrom && record.CreationTime < timeTo, orderBy, pageIndex, pageSize, cancellationToken: cancellationToken);
-            return (records, count);
+            return await _repository.GetListAsync<Record>(record => record.CreationTime >= timeFrom && record.CreationTime < timeTo, orderBy, pageIndex, pageSize, cancellationToken: cancellationToken);
         }
 
-        var (recordsTmp, countTmp) = await _repository.GetListAsync<Record>(record => record.CreationTime >= timeFrom && record.CreationTime < timeTo && ((isContain && record.Json.Contains(filter)) || (!isContain && !record.Json.Contains(filter))), orderBy, pageIndex, pageSize, cancellationToken: cancellationToken);
-        return (recordsTmp, countTmp);
+        return await _repository.GetListAsync<Record>(record => record.CreationTime >= timeFrom && record.CreationTime < timeTo && ((isContain && record.Json.Contains(filter)) || (!isContain && !record.Json.Contains(filter))), orderBy, pageIndex, pageSize, cancellationToken: cancellationToken);
     }
 }
